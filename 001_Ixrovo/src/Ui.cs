@@ -86,11 +86,13 @@ namespace Ixrovo
         public QuickPanel(MainForm main, Config cfg)
         {
             this.main = main; this.cfg = cfg;
+            // Set before CreateGraphics makes the handle: Mono remakes the handle for this change
+            // and shows the window while doing so.
+            ShowInTaskbar = false;
             using (var g = CreateGraphics()) scale = g.DpiX / 96f;
 
             Text = cfg.CompanyName + " Helper";
             FormBorderStyle = FormBorderStyle.None;
-            ShowInTaskbar = false;
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
             BackColor = Color.White;

@@ -9,4 +9,6 @@ namespace Ixrovo
         public StepResult Result;
         public string Detail;
     }
+
+    internal enum StepResult { Done, Skipped, Failed }
 }

@@ -124,6 +124,10 @@ namespace Ixrovo
             l.Text = text; l.AutoSize = true; l.MaximumSize = new Size(ClientSize.Width - S(56), 0);
             l.Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", size);
             l.ForeColor = color; l.Location = new Point(0, y); l.UseMnemonic = false;
+            // Mono sizes an AutoSize label to one line whatever its MaximumSize, which cuts off
+            // wrapped text; the wrapped height is kept as its minimum.
+            EventHandler fit = delegate { l.MinimumSize = new Size(0, l.GetPreferredSize(new Size(l.MaximumSize.Width, 0)).Height); };
+            l.TextChanged += fit; fit(l, EventArgs.Empty);
             p.Controls.Add(l);
             return l;
         }

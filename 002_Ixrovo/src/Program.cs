@@ -22,11 +22,11 @@ namespace Ixrovo
             try { o = SetupOptions.Parse(args); }
             catch (ArgumentException e)
             {
-                StartLog("");
+                // The switches that do parse still say where to log and whether anyone is there to tell.
+                SetupOptions known = SetupOptions.Parse(args.Where(a => { try { SetupOptions.Parse(new[] { a }); return true; } catch (ArgumentException) { return false; } }).ToArray());
+                StartLog(known.LogPath);
                 Log.Error(e.Message);
-                // A silent run has nobody to tell: the switches that do parse say whether it is one.
-                bool silent = args.Any(a => { try { return SetupOptions.Parse(new[] { a }).Silent; } catch (ArgumentException) { return false; } });
-                if (!silent)
+                if (!known.Silent)
                     MessageBox.Show(e.Message + ".\n\nSee the README for the switches Setup takes.", "EvtaTo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return WrongSwitch;
             }

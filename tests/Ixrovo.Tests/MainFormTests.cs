@@ -32,6 +32,29 @@ namespace Ixrovo.Tests
         }
 
         [Fact]
+        public void NewProblemShowsOneBalloon()
+        {
+            // Windows' flag for updates waiting on a restart (Mono keeps its own registry)
+            const string flag = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired";
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(flag).Dispose();
+            try
+            {
+                Support.WithMainForm(new Config(), true, form =>
+                {
+                    var tray = Support.Field<NotifyIcon>(form, "tray");
+                    int shown = 0;
+                    tray.BalloonTipShown += delegate { shown++; };
+                    Assert.True(Support.Pump(() => shown == 1, 30));
+                    form.ShowFromTray();
+                    Assert.True(Support.Pump(() => !Support.Field<bool>(form, "checking")));
+                    Support.Pump(() => false, 2);
+                    Assert.Equal(1, shown);
+                });
+            }
+            finally { Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(flag, false); }
+        }
+
+        [Fact]
         public void TrayClickOpensTheQuickViewOrTheWindowPerSettings()
         {
             bool before = Program.Prefs.QuickViewOnClick;

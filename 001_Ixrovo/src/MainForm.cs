@@ -56,7 +56,7 @@ namespace Ixrovo
 
             int width = S(LeftWidth + RightWidth + 3 * 22);
             var root = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0), Padding = new Padding(0), BackColor = Color.White, Location = Point.Empty };
-            root.Controls.Add(Header(width));
+            root.Controls.Add(Ui.Header(cfg, width, scale));
             var columns = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoSize = true, Margin = new Padding(0), Padding = new Padding(S(22), S(16), 0, S(18)), BackColor = Color.White };
             columns.Controls.Add(LeftColumn());
             columns.Controls.Add(RightColumn());
@@ -96,21 +96,6 @@ namespace Ixrovo
         }
 
         // ----- layout -----
-
-        private Control Header(int width)
-        {
-            var h = new Panel { Size = new Size(width, S(66)), Margin = new Padding(0), BackColor = Theme.Ink };
-            var title = new Font("Segoe UI Semibold", 12f);
-            var sub = new Font("Segoe UI", 9f);
-            h.Paint += delegate(object s, PaintEventArgs e)
-            {
-                e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                Brand.DrawLogo(e.Graphics, S(22), S(15), S(36), Color.FromArgb(22, 36, 29));
-                TextRenderer.DrawText(e.Graphics, cfg.CompanyName + " Helper", title, new Point(S(68), S(12)), Color.White, TextFormatFlags.NoPrefix);
-                TextRenderer.DrawText(e.Graphics, "IT help for " + Environment.MachineName, sub, new Point(S(69), S(37)), Color.FromArgb(183, 211, 196), TextFormatFlags.NoPrefix);
-            };
-            return h;
-        }
 
         private FlowLayoutPanel Column(int width)
         {

@@ -39,6 +39,25 @@ namespace Ixrovo
         public static Color LevelColor(Level l) { return l == Level.Good ? Theme.Green : l == Level.Warn ? Theme.Amber : l == Level.Bad ? Theme.Red : Theme.Disabled; }
         public static Color RemoteColor(RemoteState r) { return r == RemoteState.Running ? Theme.Green : r == RemoteState.Stopped ? Theme.Amber : Theme.Disabled; }
 
+        /// <summary>The dark header of the quick view and the full window: the mark, "CompanyName
+        /// Helper" and the computer's name. Sizes are 96-DPI pixels times scale.</summary>
+        public static Control Header(Config cfg, int width, float scale)
+        {
+            Func<float, int> S = v => (int)Math.Round(v * scale);
+            var h = new Panel { Size = new Size(width, S(66)), Margin = new Padding(0), BackColor = Theme.Ink };
+            var title = new Font("Segoe UI Semibold", 12f);
+            var sub = new Font("Segoe UI", 9f);
+            h.Paint += delegate(object s, PaintEventArgs e)
+            {
+                e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+                Brand.DrawLogo(e.Graphics, S(18), S(15), S(36), Color.FromArgb(22, 36, 29));
+                // NoPrefix keeps an "&" in CompanyName from turning into an underline.
+                TextRenderer.DrawText(e.Graphics, cfg.CompanyName + " Helper", title, new Point(S(64), S(12)), Color.White, TextFormatFlags.NoPrefix);
+                TextRenderer.DrawText(e.Graphics, "IT help for " + Environment.MachineName, sub, new Point(S(65), S(37)), Color.FromArgb(183, 211, 196), TextFormatFlags.NoPrefix);
+            };
+            return h;
+        }
+
         public static Label Text(string text, float size, bool bold, Color color)
         {
             // With mnemonics off, an "&" in the text is shown as written.
@@ -109,7 +128,7 @@ namespace Ixrovo
             inner = width - S(36);
 
             var root = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0), Padding = new Padding(0), BackColor = Color.White, Location = new Point(0, 0) };
-            root.Controls.Add(Header(width));
+            root.Controls.Add(Ui.Header(cfg, width, scale));
 
             var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0), Padding = new Padding(S(18), S(14), S(18), S(14)), BackColor = Color.White, MinimumSize = new Size(width, 0), MaximumSize = new Size(width, 0) };
             body.Controls.Add(StatusCard());
@@ -162,22 +181,6 @@ namespace Ixrovo
         private PillButton Btn(string text, bool primary, int width)
         {
             return new PillButton { Text = text, Primary = primary, Size = new Size(width, S(38f)), Margin = new Padding(0) };
-        }
-
-        private Control Header(int width)
-        {
-            var h = new Panel { Size = new Size(width, S(66)), Margin = new Padding(0), BackColor = Theme.Ink };
-            var title = new Font("Segoe UI Semibold", 12f);
-            var sub = new Font("Segoe UI", 9f);
-            h.Paint += delegate(object s, PaintEventArgs e)
-            {
-                e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                Brand.DrawLogo(e.Graphics, S(18), S(15), S(36), Color.FromArgb(22, 36, 29));
-                // NoPrefix keeps an "&" in CompanyName from turning into an underline.
-                TextRenderer.DrawText(e.Graphics, cfg.CompanyName + " Helper", title, new Point(S(64), S(12)), Color.White, TextFormatFlags.NoPrefix);
-                TextRenderer.DrawText(e.Graphics, "IT help for " + Environment.MachineName, sub, new Point(S(65), S(37)), Color.FromArgb(183, 211, 196), TextFormatFlags.NoPrefix);
-            };
-            return h;
         }
 
         private Control StatusCard()

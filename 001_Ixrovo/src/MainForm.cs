@@ -232,7 +232,8 @@ namespace Ixrovo
         private void ShowHealth(PcInfo i, List<HealthItem> items)
         {
             checking = false;
-            if (i == null) return;
+            // Nothing to show when the collection or the check failed (it was logged).
+            if (items == null) return;
             info = i;
             details["Computer name"].Text = i.ComputerName;
             details["Signed in as"].Text = i.UserName;

@@ -1,6 +1,4 @@
-extern alias Setup;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -171,8 +169,6 @@ namespace Ixrovo.Tests
         {
             string machineCfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ixrovo", "config.json");
             Directory.CreateDirectory(Path.GetDirectoryName(machineCfg));
-            string error;
-            var enrolled = Setup::Ixrovo.Relay.Post(Support.RelayUrl + "/enroll", new Dictionary<string, object> { { "code", "ABCD-EFGH-JKLM" }, { "hostname", "test" } }, out error);
 
             // Not set up, and nothing to set it up with: the person is told the state.
             Support.WithMainForm(new Config(), true, form =>
@@ -185,7 +181,7 @@ namespace Ixrovo.Tests
 
             // Setup's /remoteagent run beside the Helper: a token the server doesn't know ends
             // with 4, a known one gets as far as the agent download, which can't install here.
-            foreach (var run in new[] { new[] { "not-a-token", "isn't registered" }, new[] { Setup::Ixrovo.Relay.Str(enrolled, "client_token"), "couldn't be set up" } })
+            foreach (var run in new[] { new[] { "not-a-token", "isn't registered" }, new[] { Support.Enroll("ABCD-EFGH-JKLM", "test"), "couldn't be set up" } })
             {
                 var cfg = new Config { TicketUrl = Support.RelayUrl, ClientToken = run[0] };
                 File.WriteAllText(machineCfg, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(cfg));

@@ -1,3 +1,4 @@
+extern alias Setup;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -73,6 +74,15 @@ namespace Ixrovo.Tests
         }
 
         public static string RelayState(string name) { return Path.Combine(StubState, "relay", name); }
+
+        /// <summary>Enrolls a computer with the relay stand-in, as Setup does; its client token.</summary>
+        public static string Enroll(string code, string hostname)
+        {
+            string error;
+            var d = Setup::Ixrovo.Relay.Post(RelayUrl + "/enroll", new Dictionary<string, object> { { "code", code }, { "hostname", hostname } }, out error);
+            Xunit.Assert.True(d != null, error);
+            return Setup::Ixrovo.Relay.Str(d, "client_token");
+        }
 
         /// <summary>Runs one of the built programs with mono, as a user starts it here.</summary>
         public static int Mono(string exe, string args, Dictionary<string, string> env = null, int seconds = 180)

@@ -1,4 +1,3 @@
-extern alias Setup;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
@@ -10,18 +9,10 @@ namespace Ixrovo.Tests
     /// <summary>Help requests sent to the relay stand-in, as the help form sends them.</summary>
     public class TicketTests
     {
-        private static string Enroll()
-        {
-            string error;
-            var d = Setup::Ixrovo.Relay.Post(Support.RelayUrl + "/enroll", new Dictionary<string, object> { { "code", "PQRS-TUVW-XYZ2" }, { "hostname", "desk-7" } }, out error);
-            Assert.True(d != null, error);
-            return Setup::Ixrovo.Relay.Str(d, "client_token");
-        }
-
         [Fact]
         public void SentRequestComesBackWithItsTicketNumber()
         {
-            var cfg = new Config { TicketUrl = Support.RelayUrl, ClientToken = Enroll() };
+            var cfg = new Config { TicketUrl = Support.RelayUrl, ClientToken = Support.Enroll("PQRS-TUVW-XYZ2", "desk-7") };
             var payload = new Dictionary<string, object> { { "subject", "Printer jams" }, { "priority", "high" }, { "computer", new PcInfo { ComputerName = "desk-7" }.ToDict() } };
 
             Tickets.Result r = Tickets.Send(cfg, payload);

@@ -26,6 +26,9 @@ namespace Ixrovo
         private bool exiting, checking;
 
         private PcInfo info;
+        // The open help form, shown on its own: its screenshot hides every window, and a hidden
+        // modal dialog would end its modal loop.
+        private TicketForm ticket;
         // The Warn and Bad items of the previous check, so a balloon only tells of new ones.
         private List<string> knownProblems = new List<string>();
 
@@ -339,9 +342,11 @@ namespace Ixrovo
             PcInfo i = info ?? PcInfo.Collect();
             if (cfg.CanSendTickets)
             {
+                if (ticket != null) { ticket.WindowState = FormWindowState.Normal; ticket.Activate(); return; }
                 Log.Info("Opening the help request form");
-                using (var f = new TicketForm(cfg, i, "", ""))
-                    f.ShowDialog(Visible ? this : null);
+                ticket = new TicketForm(cfg, i, "", "");
+                ticket.FormClosed += delegate { ticket.Dispose(); ticket = null; };
+                ticket.Show();
                 return;
             }
             Log.Info("No ticket settings: opening a pre-filled email to " + cfg.Email);

@@ -49,6 +49,36 @@ namespace Ixrovo.Tests
             });
         }
 
+        [Fact]
+        public void RequestHelpSendsAScreenshotAndLeavesTheWindowUsable()
+        {
+            var cfg = new Config { TicketUrl = Support.RelayUrl, ClientToken = Support.Enroll("PQRS-TUVW-XYZ2", "desk-7") };
+            Support.OnUiContext(() => Support.WithMainForm(cfg, false, main =>
+            {
+                main.ShowFromTray();
+                main.RequestHelp(null, null);
+                main.RequestHelp(null, null);   // the open form comes to the front, no second one
+                TicketForm form = Application.OpenForms.OfType<TicketForm>().Single();
+                Boxes(form)[0].Text = "Screen goes blank";
+                Boxes(form)[2].Text = "Sam";
+                Boxes(form)[3].Text = "sam@client.example";
+                Support.Find<Button>(form, b => b.Text == "Add a screenshot").PerformClick();
+                Assert.True(Support.Pump(() => form.Visible && Support.Find<PictureBox>(form, p => p.Visible && p.Image != null) != null));
+                Assert.True(main.Visible && main.Enabled);
+
+                // The answer comes in a message box; closing it closes the form.
+                var timer = new Timer { Interval = 100 };
+                timer.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is TicketForm) && f != main).ToList()) box.Close(); };
+                timer.Start();
+                Support.Find<Button>(form, b => b.Text == "Send request").PerformClick();
+                Assert.True(Support.Pump(() => form.IsDisposed));
+                timer.Dispose();
+                string stored = File.ReadAllText(Support.RelayState(Path.Combine("tickets", form.TicketNumber + ".json")));
+                Assert.Contains("Screen goes blank", stored);
+                Assert.Contains("\"screenshot\": \"/9j/", stored);   // a JPEG, base64
+            }));
+        }
+
         /// <summary>The form's boxes in their order: subject, details, name, email, phone.</summary>
         private static List<TextBox> Boxes(Form form) { return Support.All(form).OfType<TextBox>().ToList(); }
     }

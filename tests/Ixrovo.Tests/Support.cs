@@ -34,7 +34,8 @@ namespace Ixrovo.Tests
             // Mono reads these on each call: the Helper's settings and browser folders go here.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewDir());
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewDir());
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { if (relay != null) relay.Kill(); } catch { } };
+            // xunit runs the tests in an AppDomain of their own: its unload is the end of the run.
+            AppDomain.CurrentDomain.DomainUnload += delegate { try { if (relay != null) relay.Kill(); } catch { } };
         }
 
         /// <summary>Makes sure the static constructor has set the run's environment up.</summary>

@@ -459,6 +459,12 @@ namespace Ixrovo
 
             return items;
         }
+
+        /// <summary>The Bad items, then the Warn items: the problems, the most severe first.</summary>
+        public static List<HealthItem> Problems(List<HealthItem> items)
+        {
+            return items.Where(x => x.Level == Level.Bad).Concat(items.Where(x => x.Level == Level.Warn)).ToList();
+        }
     }
 
     static class Tickets

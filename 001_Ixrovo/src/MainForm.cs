@@ -267,9 +267,9 @@ namespace Ixrovo
             FitHeight();
             Log.Info("Health: " + string.Join(", ", items.Select(x => x.Title + " " + x.Level)));
 
-            // Bad before Warn, as the quick view orders them; only problems the last check
-            // didn't have are told, one balloon at a time.
-            var problems = items.Where(x => x.Level == Level.Bad).Concat(items.Where(x => x.Level == Level.Warn)).ToList();
+            // Only problems the last check didn't have are told, the most severe first, one
+            // balloon at a time.
+            var problems = Health.Problems(items);
             HealthItem fresh = problems.FirstOrDefault(x => !knownProblems.Contains(x.Title + " " + x.Level));
             knownProblems = problems.Select(x => x.Title + " " + x.Level).ToList();
             if (fresh != null && Program.Prefs.Notify)

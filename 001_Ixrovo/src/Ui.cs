@@ -247,7 +247,7 @@ namespace Ixrovo
             if (!checkedYet) return;
             // Bad items are listed before Warn items, so worst[0] is always the most severe. Good
             // items never count, and an empty list reads as healthy.
-            var worst = items.Where(x => x.Level == Level.Bad).Concat(items.Where(x => x.Level == Level.Warn)).ToList();
+            var worst = Health.Problems(items);
             healthDot.Tag = worst.Count == 0 ? Theme.Green : Ui.LevelColor(worst[0].Level);
             healthHead.Text = worst.Count == 0 ? "This computer looks good" : worst.Count == 1 ? "1 thing to look at" : worst.Count + " things to look at";
             healthText.Text = worst.Count == 0 ? "Restart, storage, updates and antivirus all checked." : worst[0].Title + ": " + worst[0].Text + (worst.Count > 1 ? " Open the full Helper for the rest." : "");

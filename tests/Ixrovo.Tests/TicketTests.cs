@@ -68,7 +68,7 @@ namespace Ixrovo.Tests
 
                 // The answer comes in a message box; closing it closes the form.
                 var timer = new Timer { Interval = 100 };
-                timer.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is TicketForm) && f != main).ToList()) box.Close(); };
+                timer.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == cfg.CompanyName && f.Visible).ToList()) box.Close(); };
                 timer.Start();
                 Support.Find<Button>(form, b => b.Text == "Send request").PerformClick();
                 Assert.True(Support.Pump(() => form.IsDisposed));

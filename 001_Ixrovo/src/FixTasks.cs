@@ -35,7 +35,7 @@ namespace Ixrovo
                 "}\n" } },
             { FixTasks.Network, new[] {
                 "Renews the network address and clears cached lookups. Started by DorriNix.",
-                "try {\n  ipconfig /renew | Out-Null\n  ipconfig /flushdns | Out-Null\n  arp -d * 2>$null | Out-Null\n  exit 0\n} catch { exit 1 }\n" } },
+                "try {\n  ipconfig /renew | Out-Null\n  $renew = $LASTEXITCODE\n  ipconfig /flushdns | Out-Null\n  arp -d * 2>$null | Out-Null\n  if ($renew -ne 0) { exit 1 }\n  exit 0\n} catch { exit 1 }\n" } },
         };
 
         // BUILTIN\Administrators full control, SYSTEM full control, Authenticated Users read and execute.

@@ -749,11 +749,13 @@ namespace Ixrovo
         private static string Pretty(string json)
         {
             var sb = new StringBuilder();
-            int depth = 0; bool inString = false;
+            int depth = 0; bool inString = false, escaped = false;
             for (var i = 0; i < json.Length; i++)
             {
                 var c = json[i];
-                if (c == '"' && (i == 0 || json[i - 1] != '\\')) inString = !inString;
+                if (escaped) escaped = false;
+                else if (c == '\\') escaped = true;
+                else if (c == '"') inString = !inString;
                 if (inString) { sb.Append(c); continue; }
                 if (c == '{' || c == '[') sb.Append(c).Append("\r\n").Append(' ', ++depth * 2);
                 else if (c == '}' || c == ']') sb.Append("\r\n").Append(' ', --depth * 2).Append(c);

@@ -322,12 +322,15 @@ namespace Ixrovo
             codeResult.ForeColor = Theme.Soft; codeResult.Text = "Checking…";
 
             var body = new Dictionary<string, object>();
-            body.Add("code", codeBox.Text.Trim());
+            string code = codeBox.Text.Trim();
+            body.Add("code", code);
             body.Add("check", true);
             string error = "";
             // The request runs off the UI thread. The captured error variable is filled by the out
             // argument and read only after the await.
             Dictionary<string, object> r = await Task.Run(() => Relay.Post(o.RelayUrl + "/enroll", body, out error));
+            // A code edited while the check ran was cleared by TextChanged; this answer isn't for it.
+            if (codeBox.Text.Trim() != code) return;
             if (r != null) { codeChecked = true; codeResult.ForeColor = Theme.Leaf; codeResult.Text = "✓  " + Relay.Str(r, "company"); Log.Info("Code checked: " + Relay.Str(r, "company")); }
             else { codeChecked = false; codeResult.ForeColor = Theme.Red; codeResult.Text = error; }
         }

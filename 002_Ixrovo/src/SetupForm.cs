@@ -468,6 +468,7 @@ namespace Ixrovo
             }
             // Logged only when the window closes before a run has finished.
             if (!finished) Log.Info("Setup closed before installing anything");
+            Log.Written -= AppendLog;
             base.OnFormClosing(e);
         }
     }

@@ -64,7 +64,7 @@ namespace Ixrovo
             var hf = new Font("Segoe UI Semibold", 14f); var sf = new Font("Segoe UI", 9.75f);
             header.Paint += (s, e) =>
             {
-                Brand.DrawLogo(e.Graphics, S(22), S(20), S(44), Color.FromArgb(22, 36, 29));
+                Brand.DrawLogo(e.Graphics, S(22), S(20), S(44), Theme.Ink);
                 TextRenderer.DrawText(e.Graphics, headline, hf, new Point(S(80), S(16)), Color.White, TextFormatFlags.Left | TextFormatFlags.NoPrefix);
                 TextRenderer.DrawText(e.Graphics, subline, sf, new Point(S(82), S(48)), Color.FromArgb(183, 211, 196), TextFormatFlags.Left | TextFormatFlags.NoPrefix);
             };
@@ -192,8 +192,8 @@ namespace Ixrovo
         private Panel ComponentsPage()
         {
             Panel p = NewPage(); p.Tag = new[] { "What to install", "Choose the parts and where the Helper goes" };
-            string rmmPresent = Installer.ServiceState("tacticalrmm");
-            string remotePresent = Installer.ServiceState("IxrovoRemote");
+            string rmmPresent = Installer.ServiceState(Installer.RmmService);
+            string remotePresent = Installer.ServiceState(Installer.RemoteService);
             cHelper = Check(p, "Ixrovo Helper (tray app)", 0, 0, o.Helper);
             // An empty service state is taken to mean the agent is absent. An agent already
             // present is never preticked, even if the options asked for it.

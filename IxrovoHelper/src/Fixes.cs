@@ -250,7 +250,7 @@ namespace Ixrovo
 
             // A null result takes the in-process path below, 0 counts as success, and any other
             // value is reported as a failure.
-            int? r = FixTasks.Run("Ixrovo Fix Printing", 90);
+            int? r = FixTasks.Run(FixTasks.Printing, 90);
             string answer;
             if (r == null)
             {
@@ -440,7 +440,7 @@ namespace Ixrovo
 
             // Non-null results aren't checked here; the second check decides what the person is
             // told.
-            int? r = FixTasks.Run("Ixrovo Fix Network", 60);
+            int? r = FixTasks.Run(FixTasks.Network, 60);
             if (r == null) FlushDns();   // not elevated: at least clear lookups
             // The 4 s pause gives a reset connection time to come back before it is checked again.
             Thread.Sleep(4000);

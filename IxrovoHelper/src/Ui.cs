@@ -50,7 +50,7 @@ namespace Ixrovo
             h.Paint += delegate(object s, PaintEventArgs e)
             {
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                Brand.DrawLogo(e.Graphics, S(18), S(15), S(36), Color.FromArgb(22, 36, 29));
+                Brand.DrawLogo(e.Graphics, S(18), S(15), S(36), Theme.Ink);
                 // NoPrefix keeps an "&" in CompanyName from turning into an underline.
                 TextRenderer.DrawText(e.Graphics, cfg.CompanyName + " Helper", title, new Point(S(64), S(12)), Color.White, TextFormatFlags.NoPrefix);
                 TextRenderer.DrawText(e.Graphics, "IT help for " + Environment.MachineName, sub, new Point(S(65), S(37)), Color.FromArgb(183, 211, 196), TextFormatFlags.NoPrefix);

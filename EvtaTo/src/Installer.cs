@@ -245,8 +245,8 @@ namespace Ixrovo
                 { "arch", Environment.Is64BitOperatingSystem ? "amd64" : "386" },
                 { "agent_type", o.AgentType },
                 // What this run still needs
-                { "rmm", o.Rmm && ServiceState(Installer.RmmService) == "" },
-                { "remote", o.Remote && ServiceState(Installer.RemoteService) == "" },
+                { "rmm", o.Rmm && ServiceState(RmmService) == "" },
+                { "remote", o.Remote && ServiceState(RemoteService) == "" },
             };
             string err;
             var d = Relay.Post(o.RelayUrl + "/enroll", body, out err);
@@ -416,7 +416,7 @@ namespace Ixrovo
 
         private StepReport InstallRmm(Dictionary<string, object> enrollment, CancellationToken cancel)
         {
-            var existing = ServiceState(Installer.RmmService);
+            var existing = ServiceState(RmmService);
             if (existing != "")
                 return R(StepResult.Skipped, "already installed (service " + existing.ToLowerInvariant() + ")");
 
@@ -461,7 +461,7 @@ namespace Ixrovo
             code = Run(RmmExe, string.Join(" ", args), 600, cancel);
             if (code != 0) return R(StepResult.Failed, "agent registration exited with " + code + " (see the log above)");
 
-            var state = WaitForService(Installer.RmmService, 60);
+            var state = WaitForService(RmmService, 60);
             if (state != "Running") return R(StepResult.Failed, "agent registered but its service is " + (state == "" ? "missing" : state.ToLowerInvariant()));
             return R(StepResult.Done, "registered with Tactical RMM as a " + Relay.Str(a, "agent_type"));
         }
@@ -470,7 +470,7 @@ namespace Ixrovo
 
         private StepReport InstallRemote(Dictionary<string, object> enrollment, CancellationToken cancel)
         {
-            var existing = ServiceState(Installer.RemoteService);
+            var existing = ServiceState(RemoteService);
             if (existing != "")
                 return R(StepResult.Skipped, "already installed (service " + existing.ToLowerInvariant() + ")");
 
@@ -490,9 +490,9 @@ namespace Ixrovo
             if (new FileInfo(installer).Length < 100000) return R(StepResult.Failed, "the download is too small to be the agent; check the company's remote support group id");
 
             var code = Run(installer, "-fullinstall", 300, cancel);
-            var state = WaitForService(Installer.RemoteService, 60);
+            var state = WaitForService(RemoteService, 60);
             if (state != "Running") return R(StepResult.Failed, "installer exited with " + code + "; service is " + (state == "" ? "missing" : state.ToLowerInvariant()));
-            return R(StepResult.Done, "service " + Installer.RemoteService + " running");
+            return R(StepResult.Done, "service " + RemoteService + " running");
         }
 
         // The answer agent needs the company's group; the Helper has it from
@@ -536,15 +536,15 @@ namespace Ixrovo
             }
 
             // Reinstall: remove the present agent first
-            if (o.Reinstall && ServicePath(Installer.RemoteService).Length > 0)
+            if (o.Reinstall && ServicePath(RemoteService).Length > 0)
             {
                 Step("Removing Ixrovo Remote Support", 30);
                 Try("Remove old Remote Support agent", () =>
                 {
                     if (o.WhatIf) return R(StepResult.Skipped, "what-if: would run -fulluninstall");
-                    var code = Run(ServicePath(Installer.RemoteService), "-fulluninstall", 300, CancellationToken.None);
-                    for (var i = 0; i < 15 && ServiceState(Installer.RemoteService) != ""; i++) Thread.Sleep(1000);
-                    return ServiceState(Installer.RemoteService) == "" ? R(StepResult.Done, "removed")
+                    var code = Run(ServicePath(RemoteService), "-fulluninstall", 300, CancellationToken.None);
+                    for (var i = 0; i < 15 && ServiceState(RemoteService) != ""; i++) Thread.Sleep(1000);
+                    return ServiceState(RemoteService) == "" ? R(StepResult.Done, "removed")
                         : R(StepResult.Failed, "service still present after uninstall (exit " + code + ")");
                 });
                 if (!AllGood) return 1;
@@ -606,7 +606,7 @@ namespace Ixrovo
                 Step("Removing the Tactical RMM agent", 40);
                 Try("Tactical RMM agent", () =>
                 {
-                    if (ServiceState(Installer.RmmService) == "" && !File.Exists(RmmUninstaller))
+                    if (ServiceState(RmmService) == "" && !File.Exists(RmmUninstaller))
                         return R(StepResult.Skipped, "not installed");
                     if (o.WhatIf) return R(StepResult.Skipped, "what-if: would run " + RmmUninstaller);
                     var code = Run(RmmUninstaller, "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART", 300, CancellationToken.None);
@@ -617,12 +617,12 @@ namespace Ixrovo
                 Step("Removing Ixrovo Remote Support", 70);
                 Try("Remote Support agent", () =>
                 {
-                    var remote = ServicePath(Installer.RemoteService);
+                    var remote = ServicePath(RemoteService);
                     if (remote.Length == 0) return R(StepResult.Skipped, "not installed");
                     if (o.WhatIf) return R(StepResult.Skipped, "what-if: would run " + remote + " -fulluninstall");
                     var code = Run(remote, "-fulluninstall", 300, CancellationToken.None);
                     Thread.Sleep(2000);
-                    return ServiceState(Installer.RemoteService) == ""
+                    return ServiceState(RemoteService) == ""
                         ? R(StepResult.Done, "removed")
                         : R(StepResult.Failed, "service still present after uninstall (exit " + code + ")");
                 });

@@ -21,7 +21,7 @@ namespace Ixrovo
         /// </summary>
         private static readonly Dictionary<string, string[]> Defs = new Dictionary<string, string[]>
         {
-            { FixTasks.Printing, new[] {
+            { Printing, new[] {
                 "Clears stuck print jobs and restarts the print spooler. Started by DorriNix.",
                 "$ErrorActionPreference = 'Stop'\n" +
                 "try {\n" +
@@ -33,7 +33,7 @@ namespace Ixrovo
                 "  Start-Service -Name Spooler -ErrorAction SilentlyContinue\n" +
                 "  exit 1\n" +
                 "}\n" } },
-            { FixTasks.Network, new[] {
+            { Network, new[] {
                 "Renews the network address and clears cached lookups. Started by DorriNix.",
                 "try {\n  ipconfig /renew | Out-Null\n  $renew = $LASTEXITCODE\n  ipconfig /flushdns | Out-Null\n  arp -d * 2>$null | Out-Null\n  if ($renew -ne 0) { exit 1 }\n  exit 0\n} catch { exit 1 }\n" } },
         };

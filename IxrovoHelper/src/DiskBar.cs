@@ -38,8 +38,8 @@ namespace Ixrovo
 
             var rect = new RectangleF(0, 0, Width - 1, Height - 1);
             using (GraphicsPath track = Brand.RoundRect(rect, rect.Height / 2f))
-            using (var track_ = new SolidBrush(Theme.Line))
-                g.FillPath(track_, track);
+            using (var trackBrush = new SolidBrush(Theme.Line))
+                g.FillPath(trackBrush, track);
 
             float fill = (float)(rect.Width * usedFraction);
             // At one pixel or less only the track is drawn.
@@ -48,8 +48,8 @@ namespace Ixrovo
                 // The width is at least the height, so a tiny fill still draws as a full round
                 // end. A 200×12 track at 3% used gives fill 6, drawn 12 wide.
                 using (GraphicsPath bar = Brand.RoundRect(new RectangleF(0, 0, Math.Max(fill, rect.Height), rect.Height), rect.Height / 2f))
-                using (var bar_ = new SolidBrush(barColor))
-                    g.FillPath(bar_, bar);
+                using (var barBrush = new SolidBrush(barColor))
+                    g.FillPath(barBrush, bar);
             }
         }
     }

@@ -121,10 +121,9 @@ namespace Ixrovo {
             includePc.Margin = new Padding(0, S(14), 0, 0);
             root.Controls.Add(includePc);
 
-            // In the constructor this local panel hides the Bitmap field of the same name.
-            FlowLayoutPanel shot = new FlowLayoutPanel();
-            shot.FlowDirection = FlowDirection.LeftToRight; shot.WrapContents = false;
-            shot.AutoSize = true; shot.Margin = new Padding(0, S(12), 0, 0);
+            FlowLayoutPanel shotRow = new FlowLayoutPanel();
+            shotRow.FlowDirection = FlowDirection.LeftToRight; shotRow.WrapContents = false;
+            shotRow.AutoSize = true; shotRow.Margin = new Padding(0, S(12), 0, 0);
             addShot = new PillButton();
             addShot.Text = "Add a screenshot"; addShot.Size = new Size(S(170), S(36)); addShot.Margin = new Padding(0);
             addShot.Click += (s, e) => TakeScreenshot();
@@ -149,8 +148,8 @@ namespace Ixrovo {
             shotLinks.Visible = false;
             // The screenshot links follow the thumbnail's visibility.
             thumb.VisibleChanged += (s, e) => shotLinks.Visible = thumb.Visible;
-            shot.Controls.Add(addShot); shot.Controls.Add(thumb); shot.Controls.Add(shotLinks);
-            root.Controls.Add(shot);
+            shotRow.Controls.Add(addShot); shotRow.Controls.Add(thumb); shotRow.Controls.Add(shotLinks);
+            root.Controls.Add(shotRow);
             shotHint = Hint("Shows us exactly what you're seeing. This window hides for a moment while it's taken. Close anything private first.");
             root.Controls.Add(shotHint);
 

@@ -45,10 +45,10 @@ namespace Ixrovo
             // touching the running instance.
             Prefs = UserSettings.Load();
 
-            bool silent = args.Any(a => a.Equals("/tray", StringComparison.OrdinalIgnoreCase));
+            bool startHidden = args.Any(a => a.Equals("/tray", StringComparison.OrdinalIgnoreCase));
             // A "/tray" launch that the user has opted out of ends here silently, and it does not
             // signal an instance that is already running.
-            if (silent && !Prefs.StartAtSignIn) return 0;
+            if (startHidden && !Prefs.StartAtSignIn) return 0;
 
             bool created;
             // The Local\ names are per session, so each signed-in user gets their own instance and
@@ -78,7 +78,6 @@ namespace Ixrovo
                 Application.SetCompatibleTextRenderingDefault(false);
 
                 Cfg = Config.Load();
-                bool startHidden = args.Any(a => a.Equals("/tray", StringComparison.OrdinalIgnoreCase));
                 var form = new MainForm(Cfg, startHidden);
 
                 // The "show me" signal from a later launch.

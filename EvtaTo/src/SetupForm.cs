@@ -386,8 +386,7 @@ namespace Ixrovo
             inst.Progress += ShowStep;
             // Uninstall is given no cancellation token, so closing during removal only logs the
             // request and the run continues to the end; only Install can observe the cancel.
-            int code = await Task.Run(() => o.Uninstall ? inst.Uninstall() : inst.Install(cts.Token));
-            ExitCode = code;
+            ExitCode = await Task.Run(() => o.Uninstall ? inst.Uninstall() : inst.Install(cts.Token));
             running = false; finished = true;
             ShowResult(inst);
             Go(page + 1);

@@ -186,7 +186,7 @@ namespace Ixrovo {
             KeyPreview = true;
             KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) Close(); };
             // With a preset subject, focus goes straight to the details box.
-            Shown += (s, e) => { (subject.Text.Length == 0 ? (Control)subject : details).Focus(); };
+            Shown += (s, e) => { (subject.Text.Length == 0 ? subject : details).Focus(); };
         }
 
         LinkLabel ShotLink(string text, LinkLabelLinkClickedEventHandler click) {
@@ -203,7 +203,7 @@ namespace Ixrovo {
         async void TakeScreenshot() {
           // Snapshot only the forms that are visible now, so the finally block shows exactly those
           // again and leaves already-hidden forms hidden.
-          List<Form> hidden = System.Linq.Enumerable.Cast<Form>(Application.OpenForms).Where(f => f.Visible).ToList();
+          List<Form> hidden = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
           Bitmap taken = null;
           try {
             try {
@@ -424,7 +424,7 @@ namespace Ixrovo {
                 MessageBox.Show(this, "Your request is in" + (r.Ticket.Length > 0 ? " as ticket " + r.Ticket : "") + ".\n\nWe'll get back to you at " + where + ".",
                     cfg.CompanyName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // TicketNumber and DialogResult OK are set only on success.
-                DialogResult = System.Windows.Forms.DialogResult.OK;
+                DialogResult = DialogResult.OK;
                 Close();
             } else {
                 // Only a failed send offers the email link.
